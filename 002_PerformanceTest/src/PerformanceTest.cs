@@ -30,8 +30,8 @@ namespace PerformanceTest
 		private System.Windows.Forms.TextBox tbStatus;
 		private System.Windows.Forms.ProgressBar progressBar;
 
-		private de.discourse.was.DCLExperimentService experimentService;
-		private de.discourse.was1.DCLTicketServer ticketServer;
+		private DCL_VSI.de.discourse.was.DCLExperimentService experimentService;
+		private DCL_VSI.de.discourse.was1.DCLTicketServer ticketServer;
 		private System.Threading.Thread testThread;
 
 		/// <summary>
@@ -46,8 +46,8 @@ namespace PerformanceTest
 			//
 			InitializeComponent();
 
-			experimentService = new de.discourse.was.DCLExperimentService();
-			ticketServer = new de.discourse.was1.DCLTicketServer();
+			experimentService = new DCL_VSI.de.discourse.was.DCLExperimentService();
+			ticketServer = new DCL_VSI.de.discourse.was1.DCLTicketServer();
 		}
 		/// <summary>
 		/// Clean up any resources being used.
