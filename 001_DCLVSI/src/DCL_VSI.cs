@@ -212,6 +212,32 @@ namespace DCL_VSI
 			dclToolBar.Enabled = false;
 		}
 
+		private void addToolBarItems()
+		{
+			try
+			{
+				// The drop-down lists the experiments in the order of allExperiments, so its
+				// 1-based ListIndex less 1 is the index sendTo takes.
+				sendToDropDown = (CommandBarComboBox) dclToolBar.Controls.Add((MsoControlType) MsoControlType.msoControlDropdown, Type.Missing, Type.Missing, Type.Missing, true);
+				foreach (string experiment in allExperiments)
+					sendToDropDown.AddItem(experiment, Type.Missing);
+				sendToDropDown.ListIndex = 1;
+				toolBarItems.Add(sendToDropDown);
+
+				CommandBarButton sendToButton = (CommandBarButton) dclToolBar.Controls.Add((MsoControlType) MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
+				sendToButton.Caption = "Send to DCL";
+				sendToButton.Style = MsoButtonStyle.msoButtonCaption;
+				sendToButton.Click += new _CommandBarButtonEvents_ClickEventHandler(sendToButton_OnClick);
+				toolBarItems.Add(sendToButton);
+				dclToolBar.Enabled = true;
+			}
+			catch (Exception e)
+			{
+				Error.notify("Error while creating \"DCL ToolBar\" items." + "For further information see \"error.log\" or contact the support team at the Contoso Lab.");
+				Error.log(e);
+			}
+		}
+
 		public void deleteBaseCommands()
 		{
 			try

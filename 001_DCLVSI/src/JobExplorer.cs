@@ -240,6 +240,39 @@ namespace DCL_VSI
 			sbPanelText.Text = "Ready";
 		}
 
+		/// <summary>
+		/// Adds the job of a ticket under its experiment's node, at the top or the bottom, and
+		/// sets its state; the experiment node is added first when it has none yet.
+		/// </summary>
+		public TreeNode addJob(string ticket, bool top)
+		{
+			string experiment = experimentService.GetExperimentTypeofTicket(ticket);
+			TreeNode expNode;
+			if(usedExperiments.ContainsKey(experiment))
+			{
+				expNode = jobs.Nodes[(int) usedExperiments[experiment]];
+			}
+			else
+			{
+				expNode = new TreeNode(experiment, experimentImage, experimentImage);
+				expNode.Tag = experiment;
+				usedExperiments.Add(experiment, jobs.Invoke(new AddTreeNodeBottomDelegate(jobs.Nodes.Add), new object[] {expNode}));
+			}
+			TreeNode jobNode = new TreeNode(ticketServer.GetUsageStart(ticket).ToString("HH:mm") + " (" + jobStatusCaption[JobStatusType.Unknown].ToString() + ")");
+			jobNode.Tag = new JobProperties(ticket);
+			jobNode.NodeFont = jobFont;
+			if(top)
+			{
+				jobs.Invoke(new AddTreeNodeTopDelegate(expNode.Nodes.Insert), new object[] {0, jobNode});
+			}
+			else
+			{
+				jobs.Invoke(new AddTreeNodeBottomDelegate(expNode.Nodes.Add), new object[] {jobNode});
+			}
+			updateJobNode(jobNode);
+			return jobNode;
+		}
+
 		private void updateExperimentNode(string experiment)
 		{
 			int queue = -1;
@@ -836,10 +869,9 @@ namespace DCL_VSI
 							dclvsi.printToOutputWindow("\nResult Code: Unknown",
 								true);
 						}
-						// The mutex is released here and aborting then leads into finally; the
+						// Aborting leads into finally, which releases the mutex; the
 						// ThreadAbortException catch does not stop the abort, which is raised
 						// again at the end of the catch.
-						jobExplorerLock.ReleaseMutex();
 						Thread.CurrentThread.Abort();
 					}
 				}
