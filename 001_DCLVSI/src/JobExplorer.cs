@@ -197,6 +197,9 @@ namespace DCL_VSI
 					if( ticketList[0] == "S_ERROR_NOTHING_FOUND" )
 					{
 						sbPanelText.Text = ("No experiments found");
+						// Polling still starts, so a job sent later moves on through its states.
+						startUpdateJobStatusThread();
+						mcStartOrStopUpdating.Visible = true;
 						isRefreshing = false;
 						return;
 					}
@@ -491,6 +494,12 @@ namespace DCL_VSI
 
 		public void selectJobNode(TreeNode tn)
 		{
+			// Selecting expands and repaints the tree, so it runs on the tree's own thread.
+			if(jobs.InvokeRequired)
+			{
+				jobs.Invoke(new CommandDelegate(selectJobNode), new object[] {tn});
+				return;
+			}
 			jobs.SelectedNode = tn;
 		}
 

@@ -111,7 +111,9 @@ namespace EnvDTE
 			{
 				dte.Ide.ToolPanel.Controls.Add(control);
 				dte.Ide.ToolPanel.Controls.Add(new Label { Text = Caption, Dock = DockStyle.Top, BackColor = SystemColors.ActiveCaption, ForeColor = SystemColors.ActiveCaptionText });
-				return new Window(dte, "Tool", dte.Ide.ToolPanel, control);
+				Window window = new Window(dte, "Tool", dte.Ide.ToolPanel, control);
+				if (dte.ActiveWindow == null) dte.Activated(dte.Ide.ToolPanel);
+				return window;
 			});
 		}
 

@@ -71,9 +71,13 @@ namespace SHDocVw
 		public void Navigate(string URL, ref object Flags, ref object TargetFrameName, ref object PostData, ref object Headers)
 		{
 			Host.Run(() => { Address.Text = URL; Page.Text = "Loading..."; });
-			WebClient client = new WebClient();
-			client.DownloadStringCompleted += (s, e) => Host.Run(() => Page.Text = e.Error != null ? e.Error.Message : e.Result);
-			client.DownloadStringAsync(new Uri(URL));
+			System.Threading.ThreadPool.QueueUserWorkItem(delegate
+			{
+				string page;
+				try { page = new WebClient().DownloadString(URL); }
+				catch (WebException e) { page = e.Message; }
+				Host.Run(() => Page.Text = page);
+			});
 		}
 	}
 }

@@ -1,3 +1,4 @@
+extern alias perf;
 using System.IO;
 using System.Windows.Forms;
 using Xunit;
@@ -9,7 +10,7 @@ namespace DCL.Tests
 	{
 		private static string Run(string user, string password, string file, string number)
 		{
-			Form form = Ui.Show(() => new PerformanceTest.PerformanceTest());
+			Form form = Ui.Show(() => new perf::PerformanceTest.PerformanceTest());
 			TextBox status = Ui.Get<TextBox>(form, "tbStatus");
 			Ui.Do(form, () =>
 			{
@@ -61,7 +62,7 @@ namespace DCL.Tests
 		[Fact]
 		public void CancelEndsTheProgram()
 		{
-			Form form = Ui.Show(() => new PerformanceTest.PerformanceTest());
+			Form form = Ui.Show(() => new perf::PerformanceTest.PerformanceTest());
 			Ui.Do(form, () => Ui.Get<Button>(form, "btCancel").PerformClick());
 			Ui.WaitFor(() => form.IsDisposed);
 		}
