@@ -464,6 +464,7 @@ namespace DCL_VSI
 				{
 					usedExperiments.Remove( (string) jobs.Nodes[i].Tag );
 					jobs.Nodes[i].Remove();
+					foreach(TreeNode expNode in jobs.Nodes) usedExperiments[(string) expNode.Tag] = expNode.Index;
 				}
 				else
 					i++;
@@ -483,6 +484,8 @@ namespace DCL_VSI
 			{
 				usedExperiments.Remove( (string) tn.Parent.Tag );
 				tn.Parent.Remove();
+				// The later experiment nodes have moved up, so their indices are taken anew.
+				foreach(TreeNode expNode in jobs.Nodes) usedExperiments[(string) expNode.Tag] = expNode.Index;
 				tn = null;
 			}
 			else

@@ -123,6 +123,24 @@ namespace DCL.Tests
 		}
 
 		[Fact]
+		public void ASendAfterTheFirstExperimentIsEmptiedLandsUnderItsOwnNode()
+		{
+			LabFixture.Send("user20", "Robot Arm", "class A {}");
+			LabFixture.Send("user20", "Elevator", "class B {}");
+			using (Ide ide = new Ide("user20"))
+			{
+				TreeNode job = FirstJob(ide, "Elevator");
+				Ui.Do(ide.Form, () => job.Parent.Expand());
+				WaitForText(ide, job, "(Finished)");
+				ide.Choose(ide.RightClick(job, "&Delete Job"));
+				Ui.WaitFor(() => ide.Experiment("Elevator") == null);
+				ide.Click(ide.Menu("&DCL", "Send to Robot Arm"));
+				Ui.WaitFor(() => Ui.Run(ide.Form, () => ide.Experiment("Robot Arm").Nodes.Count) == 2);
+				Ui.WaitFor(() => ide.Tree()[0].StartsWith("Robot Arm ("));
+			}
+		}
+
+		[Fact]
 		public void ViewCodeAndDoubleClickOpenTheJobsCode()
 		{
 			LabFixture.Send("user15", "Robot Arm", "class Code {}");
