@@ -104,36 +104,22 @@ namespace DCL.Tests
 		}
 
 		[Fact]
-		public void DeleteRemovesTheJobAndItsEmptyExperiment()
+		public void DeleteRemovesTheJobThenItsEmptyExperimentAndASendStillLandsUnderItsNode()
 		{
-			LabFixture.Send("user14", "Elevator", "class A {}");
+			LabFixture.Send("user14", "Robot Arm", "class A {}");
 			LabFixture.Send("user14", "Elevator", "class B {}");
+			LabFixture.Send("user14", "Elevator", "class C {}");
 			using (Ide ide = new Ide("user14"))
 			{
-				TreeNode job = FirstJob(ide, "Elevator");
-				Ui.Do(ide.Form, () => job.Parent.Expand());
-				WaitForText(ide, job, "(Finished)");
-				ide.Choose(ide.RightClick(job, "&Delete Job"));
-				Ui.WaitFor(() => Ui.Run(ide.Form, () => ide.Experiment("Elevator").Nodes.Count) == 1);
-				job = FirstJob(ide, "Elevator");
-				WaitForText(ide, job, "(Finished)");
-				ide.Choose(ide.RightClick(job, "&Delete Job"));
-				Ui.WaitFor(() => ide.Experiment("Elevator") == null);
-			}
-		}
-
-		[Fact]
-		public void ASendAfterTheFirstExperimentIsEmptiedLandsUnderItsOwnNode()
-		{
-			LabFixture.Send("user20", "Robot Arm", "class A {}");
-			LabFixture.Send("user20", "Elevator", "class B {}");
-			using (Ide ide = new Ide("user20"))
-			{
-				TreeNode job = FirstJob(ide, "Elevator");
-				Ui.Do(ide.Form, () => job.Parent.Expand());
-				WaitForText(ide, job, "(Finished)");
-				ide.Choose(ide.RightClick(job, "&Delete Job"));
-				Ui.WaitFor(() => ide.Experiment("Elevator") == null);
+				for (int left = 1; left >= 0; left--)
+				{
+					TreeNode job = FirstJob(ide, "Elevator");
+					Ui.Do(ide.Form, () => job.Parent.Expand());
+					WaitForText(ide, job, "(Finished)");
+					ide.Choose(ide.RightClick(job, "&Delete Job"));
+					Ui.WaitFor(() => left == 0 ? ide.Experiment("Elevator") == null : Ui.Run(ide.Form, () => ide.Experiment("Elevator").Nodes.Count) == left);
+				}
+				// Robot Arm's node has moved up into the first place.
 				ide.Click(ide.Menu("&DCL", "Send to Robot Arm"));
 				Ui.WaitFor(() => Ui.Run(ide.Form, () => ide.Experiment("Robot Arm").Nodes.Count) == 2);
 				Ui.WaitFor(() => ide.Tree()[0].StartsWith("Robot Arm ("));
@@ -194,7 +180,7 @@ namespace DCL.Tests
 				Array custom = new object[0];
 				((IDTExtensibility2) ide.Form.AddIn.Object).OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
 				Assert.Empty(ide.MenuTexts("&DCL"));
-				Assert.Empty(Ui.Get<ToolStrip>(ide.Form, "DCL ToolBar").Items.OfType<ToolStripItem>().Where(i => !(i is ToolStripSeparator)));
+				Assert.DoesNotContain(Ui.Get<ToolStrip>(ide.Form, "DCL ToolBar").Items.OfType<ToolStripItem>(), i => !(i is ToolStripSeparator));
 				Assert.Throws<ArgumentException>(() => ide.Form.Dte.Commands.Item("DCL_VSI.Connect.showSettings", 1));
 			}
 		}
