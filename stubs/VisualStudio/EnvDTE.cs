@@ -169,7 +169,11 @@ namespace EnvDTE
 		{
 			TabPage page = frame as TabPage;
 			if (page == null) frame.Visible = visible;
-			else if (visible && page.Parent == null) dte.Ide.Documents.TabPages.Add(page);
+			else if (visible)
+			{
+				if (page.Parent == null) dte.Ide.Documents.TabPages.Add(page);
+				dte.Ide.Documents.SelectedTab = page;
+			}
 			else if (!visible) dte.Ide.Documents.TabPages.Remove(page);
 		}
 
@@ -178,7 +182,6 @@ namespace EnvDTE
 			Host.Run(() =>
 			{
 				Show(true);
-				if (frame is TabPage) dte.Ide.Documents.SelectedTab = (TabPage) frame;
 				dte.Activated(frame);
 			});
 		}

@@ -168,7 +168,7 @@ namespace Microsoft.Office.Core
 			get
 			{
 				ToolStripMenuItem item = (ToolStripMenuItem) Item;
-				return new CommandBar(item.DropDown, item.DropDownItems);
+				return Host.Run(() => new CommandBar(item.DropDown, item.DropDownItems));
 			}
 		}
 	}
