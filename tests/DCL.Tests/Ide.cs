@@ -35,8 +35,10 @@ namespace DCL.Tests
 		/// <summary>Closes the windows and ends the add-in's polling, which the IDE's exit would end.</summary>
 		public void Dispose()
 		{
-			foreach (FieldInfo field in typeof(JobExplorer).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(System.Threading.Thread)))
-				try { ((System.Threading.Thread) field.GetValue(JobExplorer)).Abort(); } catch {}
+			object dclvsi = typeof(JobExplorer).GetField("dclvsi", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(JobExplorer);
+			foreach (object owner in new[] {dclvsi, JobExplorer})
+				foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(System.Threading.Thread)))
+					try { ((System.Threading.Thread) field.GetValue(owner)).Abort(); } catch {}
 			foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
 				try { f.BeginInvoke(new Action(f.Close)); } catch {}
 		}

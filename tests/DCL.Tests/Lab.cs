@@ -29,7 +29,13 @@ namespace DCL.Tests
 			Assert.False(server.HasExited, "port 8091 is taken by another DCL stand-in");
 		}
 
-		public void Dispose() { server.Kill(); }
+		/// <summary>Stops the stand-in; an add-in thread that outlived its IDE, which the IDE's exit
+		/// would end, ends with the test process a few seconds after the results are in.</summary>
+		public void Dispose()
+		{
+			server.Kill();
+			new Thread(() => { Thread.Sleep(5000); Environment.Exit(0); }) { IsBackground = true }.Start();
+		}
 
 		/// <summary>Sends a program for the user straight through the services and returns its ticket.</summary>
 		public static string Send(string user, string experiment, string program)
