@@ -88,7 +88,7 @@ namespace Microsoft.Office.Core
 			});
 		}
 
-		/// <summary>A control by its caption or by its 1-based position.</summary>
+		/// <summary>A control by its caption.</summary>
 		public CommandBarControl this[object index]
 		{
 			get
@@ -96,7 +96,7 @@ namespace Microsoft.Office.Core
 				foreach (ToolStripItem item in bar.Items)
 				{
 					CommandBarControl control = item.Tag as CommandBarControl;
-					if (control != null && (control.Caption == (string) index)) return control;
+					if (control != null && control.Caption == (string) index) return control;
 				}
 				throw new ArgumentException("No control " + index);
 			}
@@ -187,8 +187,6 @@ namespace Microsoft.Office.Core
 		}
 
 		public MsoButtonStyle Style { get; set; }
-
-		public int FaceId { get; set; }
 	}
 
 	public class CommandBarComboBox : CommandBarControl
