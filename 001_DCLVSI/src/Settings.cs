@@ -82,6 +82,11 @@ namespace DCL_VSI
 
         public void ShowDialog()
         {
+            // The check writes the status through the dialog's window, so the window is made first.
+            if (!this.IsHandleCreated)
+            {
+                this.CreateHandle();
+            }
             this.btmTest_Click(null, null);
             base.ShowDialog();
         }
@@ -362,17 +367,30 @@ namespace DCL_VSI
 
         private void checkConnectionThread()
         {
-            this.txtError.Text = startupErrors + "Connection to DCL:\r\ntesting ...";
+            showStatus(startupErrors + "Connection to DCL:\r\ntesting ...");
             string error = checkConnection();
             if (error == null)
             {
-                this.txtError.Text = startupErrors + "Connection to DCL:\r\nConnected successfully.";
+                showStatus(startupErrors + "Connection to DCL:\r\nConnected successfully.");
             }
             else
             {
-                this.txtError.Text = startupErrors + error;
+                showStatus(startupErrors + error);
             }
 
+        }
+
+        private delegate void StatusDelegate(string text);
+
+        // The status is written on the dialog's own thread.
+        private void showStatus(string text)
+        {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new StatusDelegate(showStatus), new object[] {text});
+                return;
+            }
+            this.txtError.Text = text;
         }
 
 

@@ -53,12 +53,15 @@ namespace DCL.Tests
 				Form settings = Settings();
 				TextBox status = Ui.Get<TextBox>(settings, "txtError");
 				Ui.WaitFor(() => status.Text.EndsWith("Connected successfully."));
+				bool offThread = false;
+				status.TextChanged += (s, e) => offThread |= status.InvokeRequired;
 				Ui.Do(settings, () =>
 				{
 					Ui.Get<TextBox>(settings, "txtPassword").Text = "wrong";
 					Ui.Get<Button>(settings, "btmTest").PerformClick();
 				});
 				Ui.WaitFor(() => status.Text.EndsWith("Invalid username or password."));
+				Assert.False(offThread, "the status is written on the dialog's thread");
 				Ui.Do(settings, () =>
 				{
 					Ui.Get<TextBox>(settings, "txtUsername").Text = "user6";
