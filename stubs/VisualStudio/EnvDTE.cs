@@ -174,7 +174,7 @@ namespace EnvDTE
 				if (page.Parent == null) dte.Ide.Documents.TabPages.Add(page);
 				dte.Ide.Documents.SelectedTab = page;
 			}
-			else if (!visible) dte.Ide.Documents.TabPages.Remove(page);
+			else dte.Ide.Documents.TabPages.Remove(page);
 		}
 
 		public void Activate()
@@ -369,17 +369,15 @@ namespace EnvDTE
 		/// <summary>A menu item or button for the command at the 1-based Position of a bar.</summary>
 		public CommandBarControl AddControl(object Owner, int Position)
 		{
-			CommandBar bar = (CommandBar) Owner;
-			return Host.Run(() =>
+			CommandBarControl control = ((CommandBar) Owner).Controls.Add(MsoControlType.msoControlButton, Type.Missing, Type.Missing, Position, true);
+			Host.Run(() =>
 			{
-				ToolStripItem item = bar.Strip is ToolStripDropDown || bar.Strip is MenuStrip ? (ToolStripItem) new ToolStripMenuItem(caption) : new ToolStripButton(caption);
-				item.ToolTipText = toolTip;
-				item.Click += delegate { Exec(); };
-				CommandBarControl control = new CommandBarControl(item);
-				control.Insert(bar.Items, Position);
-				controls.Add(control);
-				return control;
+				control.Item.Text = caption;
+				control.Item.ToolTipText = toolTip;
+				control.Item.Click += delegate { Exec(); };
 			});
+			controls.Add(control);
+			return control;
 		}
 
 		private void Exec()
