@@ -95,6 +95,8 @@ namespace VisualStudio
 			ToolPanel.Enter += delegate { Dte.Activated(ToolPanel); };
 			OutputPanel.Enter += delegate { Dte.Activated(OutputPanel); };
 			Panes.SelectedIndexChanged += delegate { OutputPanel.Controls[(string) Panes.SelectedItem].BringToFront(); };
+			// Made at once, so that Host.Run hands the add-in's threads to this thread from the load on.
+			CreateHandle();
 		}
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Crownwood.Magic.Menus;
 using DCL_VSI;
@@ -30,17 +31,34 @@ namespace DCL.Tests
 			File = Path.Combine(Path.GetTempPath(), user + ".cs");
 			System.IO.File.WriteAllText(File, program);
 			Form = Ui.Show(() => Host.Load(open ? new[] {File} : new string[0]));
+			Refreshed();
 		}
 
-		/// <summary>Closes the windows and ends the add-in's polling, which the IDE's exit would end.</summary>
-		public void Dispose()
+		/// <summary>Waits until the refresh that the load, Refresh or Settings' OK started has ended,
+		/// as a user waits for the Job Explorer's status.</summary>
+		public void Refreshed()
 		{
 			object dclvsi = typeof(JobExplorer).GetField("dclvsi", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(JobExplorer);
-			foreach (object owner in new[] {dclvsi, JobExplorer})
-				foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(System.Threading.Thread)))
-					try { ((System.Threading.Thread) field.GetValue(owner)).Abort(); } catch {}
+			Thread refresh = (Thread) dclvsi.GetType().GetField("refreshMenuAndJobExplorerThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dclvsi);
+			Assert.True(refresh.Join(30000), "the refresh has not ended");
+		}
+
+		/// <summary>Leaves the IDE once its refresh has ended: the add-in's polling, which the IDE's
+		/// exit would end, is ended, then the windows close.</summary>
+		public void Dispose()
+		{
+			Refreshed();
+			JobExplorer explorer = JobExplorer;
+			foreach (FieldInfo field in typeof(JobExplorer).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(Thread)))
+			{
+				Thread thread = (Thread) field.GetValue(explorer);
+				if (thread == null) continue;
+				thread.Abort();
+				Assert.True(thread.Join(30000), "the add-in's " + field.Name + " has not ended");
+			}
 			foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
 				try { f.BeginInvoke(new Action(f.Close)); } catch {}
+			Ui.WaitFor(() => Form.IsDisposed);
 		}
 
 		public ToolStripMenuItem Menu(params string[] path)
@@ -115,7 +133,7 @@ namespace DCL.Tests
 			Form box = null;
 			Ui.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Error in DCL VSI")) != null);
 			string text = (string) box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-			box.Invoke(new Action(box.Close));
+			Ui.Do(box, box.Close);
 			return text;
 		}
 

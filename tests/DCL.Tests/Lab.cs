@@ -64,9 +64,16 @@ namespace DCL.Tests
 			return form;
 		}
 
-		public static void Do(Control c, Action a) { c.Invoke(a); }
+		public static void Do(Control c, Action a) { Run(c, () => { a(); return 0; }); }
 
-		public static T Run<T>(Control c, Func<T> f) { return (T) c.Invoke(f); }
+		/// <summary>Runs on the control's thread; a window that does not answer fails the test.</summary>
+		public static T Run<T>(Control c, Func<T> f)
+		{
+			if (!c.InvokeRequired) return f();
+			IAsyncResult result = c.BeginInvoke(f);
+			Assert.True(result.AsyncWaitHandle.WaitOne(30000), "the window does not answer");
+			return (T) c.EndInvoke(result);
+		}
 
 		public static T Get<T>(Control c, string name) where T : Control { return (T) c.Controls.Find(name, true)[0]; }
 
