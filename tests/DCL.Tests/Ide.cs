@@ -18,6 +18,7 @@ namespace DCL.Tests
 		public const string AddInKey = @"Software\Microsoft\VisualStudio\7.1\AddIns\DCL_VSI.Connect";
 		public readonly IdeForm Form;
 		public readonly string File;
+		public readonly JobExplorer JobExplorer;
 
 		/// <summary>Credentials as Settings saved them earlier, and a program file opened in the IDE.</summary>
 		public Ide(string user, string password = "pw", string program = "class A {}", bool open = true)
@@ -31,6 +32,7 @@ namespace DCL.Tests
 			File = Path.Combine(Path.GetTempPath(), user + ".cs");
 			System.IO.File.WriteAllText(File, program);
 			Form = Ui.Show(() => Host.Load(open ? new[] {File} : new string[0]));
+			JobExplorer = Ui.Run(Form, () => Find<JobExplorer>(Form));
 			Refreshed();
 		}
 
@@ -48,10 +50,9 @@ namespace DCL.Tests
 		public void Dispose()
 		{
 			Refreshed();
-			JobExplorer explorer = JobExplorer;
 			foreach (FieldInfo field in typeof(JobExplorer).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(Thread)))
 			{
-				Thread thread = (Thread) field.GetValue(explorer);
+				Thread thread = (Thread) field.GetValue(JobExplorer);
 				if (thread == null) continue;
 				thread.Abort();
 				Assert.True(thread.Join(30000), "the add-in's " + field.Name + " has not ended");
@@ -84,8 +85,6 @@ namespace DCL.Tests
 
 		/// <summary>Clicks without waiting, as a click that opens a modal dialog does not return.</summary>
 		public void Click(ToolStripItem item) { Form.BeginInvoke(new Action(item.PerformClick)); }
-
-		public JobExplorer JobExplorer { get { return Find<JobExplorer>(Form); } }
 
 		public TreeView Jobs { get { return Ui.Get<TreeView>(JobExplorer, "jobs"); } }
 

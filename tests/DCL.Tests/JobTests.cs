@@ -152,7 +152,7 @@ namespace DCL.Tests
 				WaitForText(ide, job, "(Finished)");
 				ide.Choose(ide.RightClick(job, "View &Results"));
 				Ui.WaitFor(() => ide.Output.EndsWith("Result Code: Successful"));
-				TextBox page = Ui.Get<TextBox>(ide.Form, "Page");
+				TextBox page = Ui.Run(ide.Form, () => Ui.Get<TextBox>(ide.Form, "Page"));
 				Assert.Equal("http://127.0.0.1:8091/results/" + ticket, Ui.Run(ide.Form, () => Ui.Get<TextBox>(ide.Form, "Address").Text));
 				Ui.WaitFor(() => Ui.Run(ide.Form, () => page.Text).Contains("class Shown {}"));
 			}
