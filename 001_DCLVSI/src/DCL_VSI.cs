@@ -242,8 +242,9 @@ namespace DCL_VSI
 		{
 			try
 			{
+				// A command that could not be created is kept as null.
 				foreach (EnvDTE.Command command in baseCommands)
-					command.Delete();
+					if (command != null) command.Delete();
 			}
 			catch(Exception e)
 			{
@@ -256,7 +257,7 @@ namespace DCL_VSI
 			try
 			{
 				foreach (EnvDTE.Command command in sendToCommands)
-					command.Delete();
+					if (command != null) command.Delete();
 				sendToCommands.Clear();
 			}
 			catch(Exception e)
@@ -272,7 +273,7 @@ namespace DCL_VSI
 				if (cameraCmdBar!=null)
 				{
 					foreach (EnvDTE.Command command in cameraViewCommands)
-						command.Delete();
+						if (command != null) command.Delete();
 					cameraViewCommands.Clear();
 					dclCmdBar.Controls["Camera Views"].Delete(true);
 					// Clearing cameraCmdBar marks the popup as gone, so a second delete call does
@@ -350,7 +351,7 @@ namespace DCL_VSI
 			// Every step below ends this thread with Abort() on failure; ThreadAbortException is
 			// caught only so the local handlers stay quiet, and the runtime re-raises it at the
 			// end of each catch block, so control never reaches the next step after an abort.
-			string program = null, experimentName,ticket = null;;
+			string program = null, experimentName = null,ticket = null;;
 			try
 			{
 				EnvDTE.Window activeWindow = applicationObject.ActiveWindow;
@@ -424,10 +425,10 @@ namespace DCL_VSI
 			// exactly once before aborting, or later sends and refreshes block.
 			jobExp.JobExplorerLock.WaitOne();
 			// The index comes from the menu order built in setSendToCommands, so it is only valid
-			// while allExperiments has not been replaced by a refresh.
-			experimentName = allExperiments[experiment];
+			// while allExperiments has not been replaced by a refresh; one outside it (nothing
+			// chosen in the drop-down) ends the send like a failed ticket request.
 			//get new ticket
-			try {ticket = settings.TicketServer.GetNewTicket(settings.Username, settings.Password);}
+			try {experimentName = allExperiments[experiment]; ticket = settings.TicketServer.GetNewTicket(settings.Username, settings.Password);}
 			catch (SoapException e)
 			{
 				Error.handleSoapException("Sending to DCL canceled.",e);
@@ -533,18 +534,19 @@ namespace DCL_VSI
 		public void refreshMenuAndJobExplorer(int param)
 		{
 			jobExp.StatusBarMsg = "Starting Refresh...";
+			try
+			{
+				// Stops a refresh still running before its items are removed, so it adds none
+				// after them; on the first call the field is null and the resulting exception is
+				// swallowed.
+				refreshMenuAndJobExplorerThread.Abort();
+			}
+			catch {}
 			deleteSendToCommands();
 			deleteCameraViewCommands();
 			deleteToolBarItems();
 			jobExp.clear();
 			jobExplorerWindow.Visible = true;
-			try
-			{
-				// Stops a refresh still running; on the first call the field is null and the
-				// resulting exception is swallowed.
-				refreshMenuAndJobExplorerThread.Abort();
-			}
-			catch {}
 			try
 			{
 				refreshMenuAndJobExplorerThread = new Thread(new ThreadStart(refreshThread));
@@ -618,6 +620,7 @@ namespace DCL_VSI
 			{
 				Error.notify("Error while printing to 'Output' window.");
 				Error.log(e);
+				return;
 			}
 
 			//get compiler output pane and write in!!!
@@ -672,6 +675,7 @@ namespace DCL_VSI
 			{
 				Error.notify("Unable to show results in internet explorer. For further information see \"error.log\" or contact the support team at the Contoso Lab.");
 				Error.log(e);
+				return;
 			}
 			// Navigate takes its optional arguments by reference as objects, hence these locals.
 			object paFlags = 0;

@@ -331,15 +331,15 @@ namespace DCL_VSI
 			while(true)
 			{
 				jobExplorerLock.WaitOne();
-				// Every fourth pass (times counts 0 to 3) the ticket list is fetched again to add
-				// new jobs and drop removed ones; with a polling rate of 2000 ms that is about
-				// every 8 seconds.
-				if(times == 3)
-				{
-					checkForNewOrDeletedJobs();
-				}
 				try
 				{
+					// Every fourth pass (times counts 0 to 3) the ticket list is fetched again to add
+					// new jobs and drop removed ones; with a polling rate of 2000 ms that is about
+					// every 8 seconds. A failed fetch is passed over like a failed status call.
+					if(times == 3)
+					{
+						checkForNewOrDeletedJobs();
+					}
 					foreach(TreeNode expNode in jobs.Nodes)
 					{
 						if(expNode.IsExpanded) // if experiment is expanded
@@ -627,8 +627,8 @@ namespace DCL_VSI
 			finally
 			{
 				// The node is refreshed even when the cancel fails; this runs in finally, before
-				// the mutex is released.
-				updateJobNode(tn);
+				// the mutex is released. When the refresh fails too, the node stays as it was.
+				try {updateJobNode(tn);} catch {}
 				jobExplorerLock.ReleaseMutex();
 			}
 		}

@@ -153,6 +153,7 @@ namespace DCL_VSI
                 {
                     username = (string)regkey_object.GetValue("username");
                     password = (string)regkey_object.GetValue("password");
+                    regkey_object.Close();
                     if (username == null | password == null)
                     {
                         error = true;
@@ -193,6 +194,7 @@ namespace DCL_VSI
                 {
                     regkey_object.SetValue("username", username);
                     regkey_object.SetValue("password", password);
+                    regkey_object.Close();
                 }
             }
             catch (Exception e)
@@ -279,8 +281,9 @@ namespace DCL_VSI
                     {
                         if (node.Name == "camera")
                         {
-                            string cameraName = null;
-                            string cameraUrl = null;
+                            // A missing name or url stays empty, and the camera is then left out.
+                            string cameraName = "";
+                            string cameraUrl = "";
                             XmlNode node2 = node.FirstChild;
                             for (; node2 != null; node2 = node2.NextSibling)
                             {
@@ -288,8 +291,7 @@ namespace DCL_VSI
                                 {
                                     cameraName = node2.InnerText;
                                 }
-                                node2 = node2.NextSibling;
-                                if (node2.Name == "url")
+                                else if (node2.Name == "url")
                                 {
                                     cameraUrl = node2.InnerText;
                                 }

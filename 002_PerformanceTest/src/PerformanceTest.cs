@@ -56,6 +56,12 @@ namespace PerformanceTest
 		{
 			if( disposing )
 			{
+				// A test still running ends with the window, as Cancel ends it.
+				try
+				{
+					testThread.Abort();
+				}
+				catch{}
 				if (components != null) 
 				{
 					components.Dispose();
@@ -268,6 +274,7 @@ namespace PerformanceTest
 			{
 				// starte test
 				testThread = new Thread(new ThreadStart(test));
+				testThread.IsBackground = true;
 				testThread.Start();
 			}
 			catch(ThreadAbortException)
@@ -290,13 +297,44 @@ namespace PerformanceTest
 		//------------------------------------------------------------
 		// Methods
 
+		private delegate bool ValidateDelegate();
+
+		private delegate void StatusDelegate(string text);
+
+		private delegate void ProgressDelegate(int value, int maximum);
+
+		// The status is written on the form's own thread.
+		private void showStatus(string text)
+		{
+			if(this.InvokeRequired)
+			{
+				this.Invoke(new StatusDelegate(showStatus), new object[] {text});
+				return;
+			}
+			tbStatus.Text = text;
+		}
+
+		// The progress bar is set on the form's own thread.
+		private void showProgress(int value, int maximum)
+		{
+			if(this.InvokeRequired)
+			{
+				this.Invoke(new ProgressDelegate(showProgress), new object[] {value, maximum});
+				return;
+			}
+			progressBar.Minimum = 0;
+			progressBar.Maximum = maximum;
+			progressBar.Value = value;
+		}
+
 		private void test()
 		{
-			// On invalid input, validate has already set the status message.
-			if(!validate())
+			// On invalid input, validate has already set the status message. It reads and writes
+			// the form's boxes, so it runs on the form's thread.
+			if(!(bool) this.Invoke(new ValidateDelegate(validate)))
 				return;
 
-			tbStatus.Text = "Prepare for testing...";
+			showStatus("Prepare for testing...");
 
 			// This conversion cannot fail here because validate has already parsed the same text.
 			int numberOfJobs = Convert.ToInt32(tbNumberOfJobs.Text);
@@ -311,7 +349,7 @@ namespace PerformanceTest
 			}
 			catch
 			{
-				tbStatus.Text = "Connection to DCL failed";
+				showStatus("Connection to DCL failed");
 				return;
 			}
 			// Only the first ticket is used. Error codes arrive as that first entry instead of a
@@ -320,20 +358,18 @@ namespace PerformanceTest
 
 			if(ticket == "S_ERROR_INVALID_LOGIN")
 			{
-				tbStatus.Text = "Invalid username or password.";
+				showStatus("Invalid username or password.");
 				return;
 			}
 			else if(ticket == "S_ERROR_NOTHING_FOUND")
 			{
-				tbStatus.Text = "No jobs found.";
+				showStatus("No jobs found.");
 				return;
 			}
 
 			// setze ProgressBar
-			progressBar.Minimum = 0;
-			// Maximum equals the run count, so the bar fills exactly after the last Increment(1).
-			progressBar.Maximum = numberOfJobs;
-			progressBar.Value = 0;
+			// Maximum equals the run count, so the bar fills exactly after the last round.
+			showProgress(0, numberOfJobs);
 
 			// erstelle Datei
 			StreamWriter sw;
@@ -344,30 +380,44 @@ namespace PerformanceTest
 			}
 			catch
 			{
-				tbStatus.Text = "Invaild file name";
+				showStatus("Invaild file name");
 				return;
 			}
 
 			// Messe Zeit
-			tbStatus.Text = "Testing...";
-			for(int i = 0; i < numberOfJobs; i++)
+			showStatus("Testing...");
+			try
 			{
-				// mache Queries
-				time = Environment.TickCount;
-				experimentService.GetExperimentTypeofTicket(ticket);
-				experimentService.GetExperimentStatus(ticket);
-				ticketServer.GetUsageStart(ticket);
-				// Environment.TickCount is in milliseconds, so each sample is the total for all
-				// three queries, e.g. start 1000 and end 1250 writes 250.
-				time = Environment.TickCount - time;
+				for(int i = 0; i < numberOfJobs; i++)
+				{
+					// mache Queries
+					time = Environment.TickCount;
+					experimentService.GetExperimentTypeofTicket(ticket);
+					experimentService.GetExperimentStatus(ticket);
+					ticketServer.GetUsageStart(ticket);
+					// Environment.TickCount is in milliseconds, so each sample is the total for all
+					// three queries, e.g. start 1000 and end 1250 writes 250.
+					time = Environment.TickCount - time;
 
-				// The file gets one line per run, in run order.
-				sw.WriteLine(time);
-				progressBar.Increment(1);
+					// The file gets one line per run, in run order.
+					sw.WriteLine(time);
+					showProgress(i + 1, numberOfJobs);
+				}
 			}
-			sw.Close();
+			catch(ThreadAbortException)
+			{}
+			catch
+			{
+				showStatus("Connection to DCL failed");
+				return;
+			}
+			finally
+			{
+				// The times so far are kept, also when a query fails or the test is stopped.
+				sw.Close();
+			}
 
-			tbStatus.Text = "Test finished";
+			showStatus("Test finished");
 		}
 
 		private bool validate()

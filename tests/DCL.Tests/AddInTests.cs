@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -31,6 +32,19 @@ namespace DCL.Tests
 				Assert.Single(ide.Tree(), t => t.StartsWith("Robot Arm"));
 				Assert.Single(ide.Tree(), t => t.StartsWith("  "));
 			}
+		}
+
+		[Fact]
+		public void LoadReadsEachCameraThatHasANameAndAUrlInEitherOrder()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dcl-cameras")).FullName;
+			File.WriteAllText(Path.Combine(folder, "config.xml"), "<settings><cameras>"
+				+ "<camera><url>http://127.0.0.1:8091/camera/a</url><name>A</name></camera>"
+				+ "<camera><name>B</name></camera>"
+				+ "<camera><name>C</name><url>http://127.0.0.1:8091/camera/c</url></camera>"
+				+ "</cameras></settings>");
+			using (Ide ide = new Ide("user22", folder: folder))
+				Assert.Equal(new[] {"A", "C"}, ide.MenuTexts("&DCL", "Camera Views").OrderBy(t => t));
 		}
 
 		[Fact]

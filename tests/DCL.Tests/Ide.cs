@@ -20,10 +20,11 @@ namespace DCL.Tests
 		public readonly string File;
 		public readonly JobExplorer JobExplorer;
 
-		/// <summary>Credentials as Settings saved them earlier, and a program file opened in the IDE.</summary>
-		public Ide(string user, string password = "pw", string program = "class A {}", bool open = true)
+		/// <summary>Credentials as Settings saved them earlier, and a program file opened in the IDE,
+		/// started in the add-in's folder or in another that holds a config.xml.</summary>
+		public Ide(string user, string password = "pw", string program = "class A {}", bool open = true, string folder = null)
 		{
-			Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+			Environment.CurrentDirectory = folder ?? AppDomain.CurrentDomain.BaseDirectory;
 			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AddInKey))
 			{
 				key.SetValue("username", user);
@@ -85,6 +86,8 @@ namespace DCL.Tests
 
 		/// <summary>Clicks without waiting, as a click that opens a modal dialog does not return.</summary>
 		public void Click(ToolStripItem item) { Form.BeginInvoke(new Action(item.PerformClick)); }
+
+		public Settings Settings { get { return (Settings) typeof(JobExplorer).GetField("settings", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(JobExplorer); } }
 
 		public TreeView Jobs { get { return Ui.Get<TreeView>(JobExplorer, "jobs"); } }
 

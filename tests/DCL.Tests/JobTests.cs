@@ -1,7 +1,12 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using DCL_VSI.de.discourse.was;
+using DCL_VSI.de.discourse.was1;
 using Extensibility;
 using Xunit;
 
@@ -28,7 +33,8 @@ namespace DCL.Tests
 			using (Ide ide = new Ide("user9"))
 			{
 				Ui.WaitFor(() => ide.Status == "No experiments found");
-				ide.Click(Ui.Get<ToolStrip>(ide.Form, "DCL ToolBar").Items.OfType<ToolStripButton>().Single());
+				ToolStrip bar = Ui.Get<ToolStrip>(ide.Form, "DCL ToolBar");
+				ide.Click(bar.Items.OfType<ToolStripButton>().Single());
 				Ui.WaitFor(() => ide.Output.Contains("Result Code: "));
 				Assert.Contains("Compiling...", ide.Output);
 				Assert.Contains("Executing...", ide.Output);
@@ -36,6 +42,15 @@ namespace DCL.Tests
 				TreeNode job = FirstJob(ide, "Elevator");
 				Assert.Same(job, Ui.Run(ide.Form, () => ide.Jobs.SelectedNode));
 				WaitForText(ide, job, "(Finished)");
+				// With no experiment chosen the send is refused, and the next one still goes through.
+				ToolStripComboBox box = bar.Items.OfType<ToolStripComboBox>().Single();
+				Ui.Do(ide.Form, () => Ui.Get<TabControl>(ide.Form, "Documents").SelectedTab.Controls[0].Focus());
+				Ui.Do(ide.Form, () => box.SelectedIndex = -1);
+				ide.Click(bar.Items.OfType<ToolStripButton>().Single());
+				Assert.StartsWith("Unkonwn error occurred.\nSending to DCL canceled.", Ide.Message());
+				Ui.Do(ide.Form, () => box.SelectedIndex = 0);
+				ide.Click(bar.Items.OfType<ToolStripButton>().Single());
+				Ui.WaitFor(() => Ui.Run(ide.Form, () => job.Parent.Nodes.Count) == 2);
 			}
 		}
 
@@ -74,7 +89,7 @@ namespace DCL.Tests
 		[Fact]
 		public void QueuedJobShowsItsPlaceAndCanBeCanceled()
 		{
-			for (int i = 0; i < 3; i++) LabFixture.Send("user19", "Traffic Light", "class A {}");
+			for (int i = 0; i < 6; i++) LabFixture.Send("user19", "Traffic Light", "class A {}");
 			using (Ide ide = new Ide("user12"))
 			{
 				Ui.WaitFor(() => ide.Menu("&DCL", "Send to Traffic Light") != null);
@@ -83,8 +98,38 @@ namespace DCL.Tests
 				Ui.WaitFor(() => Ui.Run(ide.Form, () => job.Text).Contains("(Queued: "));
 				Ui.WaitFor(() => System.Text.RegularExpressions.Regex.IsMatch(Ui.Run(ide.Form, () => job.Parent.Text), @"^Traffic Light \([1-9]\)$"));
 				Assert.False(ide.RightClick(job, "&Delete Job").Visible);
+				// A cancel that cannot reach the DCL fails and leaves the Job Explorer free.
+				DCLExperimentService service = ide.Settings.ExperimentService;
+				string url = service.Url;
+				service.Url = "http://127.0.0.1:1/";
+				ide.Choose(ide.RightClick(job, "&Cancel Job"));
+				Assert.StartsWith("Unkonwn error occurred.\nCancel job failed.", Ide.Message());
+				Assert.True(ide.JobExplorer.JobExplorerLock.WaitOne(30000), "the failed cancel holds the Job Explorer");
+				ide.JobExplorer.JobExplorerLock.ReleaseMutex();
+				service.Url = url;
 				ide.Choose(ide.RightClick(job, "&Cancel Job"));
 				WaitForText(ide, job, "(Canceled)");
+			}
+		}
+
+		[Fact]
+		public void PollingGoesOnAfterAConnectionToTheTicketServerDrops()
+		{
+			using (Ide ide = new Ide("user20"))
+			{
+				Ui.WaitFor(() => ide.Status == "No experiments found");
+				DCLTicketServer tickets = ide.Settings.TicketServer;
+				string url = tickets.Url;
+				TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+				listener.Start();
+				tickets.Url = "http://127.0.0.1:" + ((IPEndPoint) listener.LocalEndpoint).Port + "/";
+				Task<TcpClient> polled = listener.AcceptTcpClientAsync();
+				Assert.True(polled.Wait(30000), "polling asks for the ticket list");
+				polled.Result.Close();
+				listener.Stop();
+				tickets.Url = url;
+				LabFixture.Send("user20", "Elevator", "class A {}");
+				Ui.WaitFor(() => ide.Experiment("Elevator") != null);
 			}
 		}
 

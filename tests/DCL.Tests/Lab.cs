@@ -12,7 +12,7 @@ using Xunit;
 namespace DCL.Tests
 {
 	/// <summary>Starts the DCL stand-in on the port the proxies and config.xml name, with one-second
-	/// phases and the accounts "user0" to "user19" (password "pw"), each test using its own.</summary>
+	/// phases and the accounts "user0" to "user22" (password "pw"), each test using its own.</summary>
 	public class LabFixture : IDisposable
 	{
 		private Process server;
@@ -23,7 +23,7 @@ namespace DCL.Tests
 			string dir = AppDomain.CurrentDomain.BaseDirectory;
 			while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
 			string args = "DCLServer.dll --PhaseSeconds=1";
-			for (int i = 0; i < 20; i++) args += " --Accounts:" + (i + 2) + ":Username=user" + i + " --Accounts:" + (i + 2) + ":Password=pw";
+			for (int i = 0; i < 23; i++) args += " --Accounts:" + (i + 2) + ":Username=user" + i + " --Accounts:" + (i + 2) + ":Password=pw";
 			server = Process.Start(new ProcessStartInfo("dotnet", args) { UseShellExecute = false, WorkingDirectory = Path.Combine(dir, "stubs/DCLServer/bin/Debug/net10.0") });
 			Ui.WaitFor(() => { try { return new DCLExperimentService().ListExperiments().Length > 0; } catch { return false; } });
 			Assert.False(server.HasExited, "port 8091 is taken by another DCL stand-in");
