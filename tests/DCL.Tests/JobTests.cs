@@ -34,7 +34,8 @@ namespace DCL.Tests
 			{
 				Ui.WaitFor(() => ide.Status == "No experiments found");
 				ToolStrip bar = Ui.Get<ToolStrip>(ide.Form, "DCL ToolBar");
-				ide.Click(bar.Items.OfType<ToolStripButton>().Single());
+				ToolStripButton send = bar.Items.OfType<ToolStripButton>().Single();
+				ide.Click(send);
 				Ui.WaitFor(() => ide.Output.Contains("Result Code: "));
 				Assert.Contains("Compiling...", ide.Output);
 				Assert.Contains("Executing...", ide.Output);
@@ -46,10 +47,10 @@ namespace DCL.Tests
 				ToolStripComboBox box = bar.Items.OfType<ToolStripComboBox>().Single();
 				Ui.Do(ide.Form, () => Ui.Get<TabControl>(ide.Form, "Documents").SelectedTab.Controls[0].Focus());
 				Ui.Do(ide.Form, () => box.SelectedIndex = -1);
-				ide.Click(bar.Items.OfType<ToolStripButton>().Single());
+				ide.Click(send);
 				Assert.StartsWith("Unkonwn error occurred.\nSending to DCL canceled.", Ide.Message());
 				Ui.Do(ide.Form, () => box.SelectedIndex = 0);
-				ide.Click(bar.Items.OfType<ToolStripButton>().Single());
+				ide.Click(send);
 				Ui.WaitFor(() => Ui.Run(ide.Form, () => job.Parent.Nodes.Count) == 2);
 			}
 		}
