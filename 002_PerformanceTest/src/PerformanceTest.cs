@@ -56,10 +56,12 @@ namespace PerformanceTest
 		{
 			if( disposing )
 			{
-				// A test still running ends with the window, as Cancel ends it.
+				// A test still running ends with the window, as Cancel ends it, once it has closed its
+				// file.
 				try
 				{
 					testThread.Abort();
+					testThread.Join();
 				}
 				catch{}
 				if (components != null) 
@@ -264,9 +266,11 @@ namespace PerformanceTest
 		{
 			try
 			{
-				// This stops any earlier run before starting a new one. On the first click there
-				// is no thread yet, and the empty catch absorbs that.
+				// This stops any earlier run, and waits until it has closed its file, before starting
+				// a new one. On the first click there is no thread yet, and the empty catch absorbs
+				// that.
 				testThread.Abort();
+				testThread.Join();
 			}
 			catch{}
 
@@ -303,9 +307,12 @@ namespace PerformanceTest
 
 		private delegate void ProgressDelegate(int value, int maximum);
 
-		// The status is written on the form's own thread.
+		// The status is written on the form's own thread. A test being stopped writes none: its
+		// form may be closing, and a query stopped then fails as a lost connection.
 		private void showStatus(string text)
 		{
+			if((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0)
+				return;
 			if(this.InvokeRequired)
 			{
 				this.Invoke(new StatusDelegate(showStatus), new object[] {text});
@@ -385,9 +392,9 @@ namespace PerformanceTest
 			}
 
 			// Messe Zeit
-			showStatus("Testing...");
 			try
 			{
+				showStatus("Testing...");
 				for(int i = 0; i < numberOfJobs; i++)
 				{
 					// mache Queries
