@@ -65,18 +65,18 @@ namespace DCL_VSI
 		{
 			try
 			{
-				object objectObj = null;
-				jobExplorerWindow = applicationObject.Windows.CreateToolWindow(addInInstance, "VSUserControlHost.VSUserControlHostCtlDCL", "Job Explorer", jobExpWinCLSID, ref objectObj);
+				object hostObject = null;
+				jobExplorerWindow = applicationObject.Windows.CreateToolWindow(addInInstance, "VSUserControlHost.VSUserControlHostCtlDCL", "Job Explorer", jobExpWinCLSID, ref hostObject);
 				jobExplorerWindow.Visible = true;
 				Assembly asm = Assembly.GetExecutingAssembly();
-				VSUserControlHostLib.IVSUserControlHostCtl hostControl = (VSUserControlHostLib.IVSUserControlHostCtl) objectObj;
+				VSUserControlHostLib.IVSUserControlHostCtl hostControl = (VSUserControlHostLib.IVSUserControlHostCtl) hostObject;
 				hostControl.HostUserControl(asm.Location, "DCL_VSI.JobExplorer");
 				ObjectHandle handle = (ObjectHandle) hostControl.GetObjectHandle();
 				jobExp = (JobExplorer) handle.Unwrap();
 			}
 			catch (Exception e)
 			{
-				Error.notify("Error while creating Job Explorer.\nFor further information see \"error.log\" or contact the support team at the Contoso Lab.");
+				Error.notify("Error while creating Job Explorer.\n" + Error.FatalErrorInfo);
 				Error.log(e);
 			}
 		}
@@ -110,8 +110,7 @@ namespace DCL_VSI
 			object[] contextUIGuids;
 			EnvDTE.Command command;
 			
-			object[] objektArray = new object[] {};
-			contextUIGuids = objektArray;
+			contextUIGuids = new object[] {};
 			command = null;
 			try
 			{
@@ -122,7 +121,7 @@ namespace DCL_VSI
 			}
 			catch (Exception e)
 			{
-				Error.notify("Error while creating \""+caption+"\" menu item." + "For further information see \"error.log\" or contact the support team at the Contoso Lab.");
+				Error.notify("Error while creating \""+caption+"\" menu item." + Error.FatalErrorInfo);
 				Error.log(e);
 			}
 			return command;
@@ -138,18 +137,18 @@ namespace DCL_VSI
 				CommandBarControl commandBarControl;
 				// Index 21 places the DCL popup at that slot in the main menu bar; the trailing
 				// true makes the control temporary, so it is not kept between sessions.
-				commandBarControl = cmdBar.Controls.Add((MsoControlType) MsoControlType.msoControlPopup, Type.Missing, Type.Missing, 21, true);
+				commandBarControl = cmdBar.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, Type.Missing, 21, true);
 				commandBarControl.Caption = "&DCL";
 				commandBarControl.Visible = true;
 
-				dclCmdBar = (CommandBar) ((CommandBarPopup) commandBarControl).CommandBar;
+				dclCmdBar = ((CommandBarPopup) commandBarControl).CommandBar;
 				baseCommands.Add(createCommand("showSettings", "Settings...", "Shows Settings Dialog", 222,true, dclCmdBar));
 				baseCommands.Add(createCommand("showJobExplorer", "Show Job Explorer", "Shows Job Explorer", 461, true, dclCmdBar));
 				baseCommands.Add(createCommand("refreshMenuAndJobExplorer", "Refresh", "Refreshs Menu and Job Exlorer",1020,true, dclCmdBar));
 			}
 			catch (Exception e)
 			{
-				Error.notify("Error while creating \"DCL\" menu." + "For further information see \"error.log\" or contact the support team at the Contoso Lab.");
+				Error.notify("Error while creating \"DCL\" menu." + Error.FatalErrorInfo);
 				Error.log(e);
 			}
 		}
@@ -176,11 +175,11 @@ namespace DCL_VSI
 					// Position 1 puts "Camera Views" first in the DCL menu.
 					// deleteCameraViewCommands finds it again by this caption, so the two must
 					// stay equal.
-					commandBarControl = dclCmdBar.Controls.Add((MsoControlType) MsoControlType.msoControlPopup, Type.Missing, Type.Missing, 1, true);
+					commandBarControl = dclCmdBar.Controls.Add(MsoControlType.msoControlPopup, Type.Missing, Type.Missing, 1, true);
 					commandBarControl.Caption = "Camera Views";
 					commandBarControl.BeginGroup = true;
 					commandBarControl.Visible = true;
-					cameraCmdBar = (CommandBar) ((CommandBarPopup) commandBarControl).CommandBar;
+					cameraCmdBar = ((CommandBarPopup) commandBarControl).CommandBar;
 					//create commands
 					int i = 0;
 					foreach (string cameraName in cameraNames)
@@ -193,7 +192,7 @@ namespace DCL_VSI
 				}
 				catch(Exception e)
 				{
-					Error.notify("Error while creating \"Show Camera\" menu" + "For further information see \"error.log\" or contact the support team at the Contoso Lab.");
+					Error.notify("Error while creating \"Show Camera\" menu" + Error.FatalErrorInfo);
 					Error.log(e);
 				}
 			}
@@ -218,13 +217,13 @@ namespace DCL_VSI
 			{
 				// The drop-down lists the experiments in the order of allExperiments, so its
 				// 1-based ListIndex less 1 is the index sendTo takes.
-				sendToDropDown = (CommandBarComboBox) dclToolBar.Controls.Add((MsoControlType) MsoControlType.msoControlDropdown, Type.Missing, Type.Missing, Type.Missing, true);
+				sendToDropDown = (CommandBarComboBox) dclToolBar.Controls.Add(MsoControlType.msoControlDropdown, Type.Missing, Type.Missing, Type.Missing, true);
 				foreach (string experiment in allExperiments)
 					sendToDropDown.AddItem(experiment, Type.Missing);
 				sendToDropDown.ListIndex = 1;
 				toolBarItems.Add(sendToDropDown);
 
-				CommandBarButton sendToButton = (CommandBarButton) dclToolBar.Controls.Add((MsoControlType) MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
+				CommandBarButton sendToButton = (CommandBarButton) dclToolBar.Controls.Add(MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
 				sendToButton.Caption = "Send to DCL";
 				sendToButton.Style = MsoButtonStyle.msoButtonCaption;
 				sendToButton.Click += new _CommandBarButtonEvents_ClickEventHandler(sendToButton_OnClick);
@@ -233,7 +232,7 @@ namespace DCL_VSI
 			}
 			catch (Exception e)
 			{
-				Error.notify("Error while creating \"DCL ToolBar\" items." + "For further information see \"error.log\" or contact the support team at the Contoso Lab.");
+				Error.notify("Error while creating \"DCL ToolBar\" items." + Error.FatalErrorInfo);
 				Error.log(e);
 			}
 		}
@@ -302,7 +301,7 @@ namespace DCL_VSI
 			}
 		}
 
-		private void sendToButton_OnClick(CommandBarButton btn, ref bool someBool)
+		private void sendToButton_OnClick(CommandBarButton btn, ref bool cancelDefault)
 		{
 			// The drop-down's ListIndex is 1-based, so subtracting 1 gives the index into
 			// allExperiments; with nothing selected (0) the index is -1.
@@ -351,7 +350,7 @@ namespace DCL_VSI
 			// Every step below ends this thread with Abort() on failure; ThreadAbortException is
 			// caught only so the local handlers stay quiet, and the runtime re-raises it at the
 			// end of each catch block, so control never reaches the next step after an abort.
-			string program = null, experimentName = null,ticket = null;;
+			string program = null, experimentName = null,ticket = null;
 			try
 			{
 				EnvDTE.Window activeWindow = applicationObject.ActiveWindow;
@@ -655,7 +654,7 @@ namespace DCL_VSI
 			}
 			catch (Exception e)
 			{
-				Error.notify("Unable to create local code file.\nFor further information see \"error.log\" or contact the support team at the Contoso Lab.");
+				Error.notify("Unable to create local code file.\n" + Error.FatalErrorInfo);
 				Error.log(e);
 			}
 		}
@@ -673,7 +672,7 @@ namespace DCL_VSI
 			}
 			catch(Exception e)
 			{
-				Error.notify("Unable to show results in internet explorer. For further information see \"error.log\" or contact the support team at the Contoso Lab.");
+				Error.notify("Unable to show results in internet explorer. " + Error.FatalErrorInfo);
 				Error.log(e);
 				return;
 			}
