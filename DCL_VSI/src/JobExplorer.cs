@@ -188,15 +188,14 @@ namespace DCL_VSI
 			{
 				try
 				{
-					string[] ticketList = null;
 					bool nextExperiment;
-					ticketList = ticketServer.GetTicketList(settings.Username,
+					string[] ticketList = ticketServer.GetTicketList(settings.Username,
 						settings.Password, out nextExperiment);
 					// The ticket service signals an empty list or a bad login through the first
 					// array element instead of an exception.
 					if( ticketList[0] == "S_ERROR_NOTHING_FOUND" )
 					{
-						sbPanelText.Text = ("No experiments found");
+						sbPanelText.Text = "No experiments found";
 						// Polling still starts, so a job sent later moves on through its states.
 						startUpdateJobStatusThread();
 						mcStartOrStopUpdating.Visible = true;
@@ -278,8 +277,7 @@ namespace DCL_VSI
 
 		private void updateExperimentNode(string experiment)
 		{
-			int queue = -1;
-			queue = experimentService.GetQueueofExperiment(experiment);
+			int queue = experimentService.GetQueueofExperiment(experiment);
 			string name = null;
 			// -1 from GetQueueofExperiment means no queue value, and the node then shows only the
 			// name, with no count.
@@ -424,9 +422,8 @@ namespace DCL_VSI
 
 		private void checkForNewOrDeletedJobs()
 		{
-			ArrayList tickets = null;
 			bool nextExperiment;
-			tickets = new ArrayList( ticketServer.GetTicketList(settings.Username,
+			ArrayList tickets = new ArrayList( ticketServer.GetTicketList(settings.Username,
 				settings.Password, out nextExperiment) );
 			if( (string)tickets[0] == "S_ERROR_NOTHING_FOUND" )
 			{
@@ -715,14 +712,14 @@ namespace DCL_VSI
 					// The counter makes each tab name unique, e.g. "Exp 3.txt" for the third code
 					// window opened.
 					openCodeFiles++;
-					string tabName = (string) tn.Parent.Tag + " "
+					string tabName = tn.Parent.Tag + " "
 						+ openCodeFiles.ToString() + ".txt";
 					dclvsi.openNewCodeWindow(tabName, codeResult);
 				}
 				else
 				{
 					Error.notify("Unable to get code from DCL: "
-						+ (string) tn.Parent.Tag + " - " + tn.Text);
+						+ tn.Parent.Tag + " - " + tn.Text);
 				}
 			}
 			catch(System.Web.Services.Protocols.SoapException e)
@@ -787,7 +784,7 @@ namespace DCL_VSI
 			}
 			JobProperties jp = (JobProperties) (tn.Tag);
 
-			dclvsi.printToOutputWindow("Experiment: " + (string) tn.Parent.Tag + "\n", false);
+			dclvsi.printToOutputWindow("Experiment: " + tn.Parent.Tag + "\n", false);
 			int ix = tn.Text.LastIndexOf('(') - 1;
 			string name = tn.Text.Substring(0, ix);
 			dclvsi.printToOutputWindow("Job\'s start time: " + name + "\n\n", true);
@@ -843,8 +840,7 @@ namespace DCL_VSI
 								true);
 							if(jp.CompilerOutput == null)
 							{
-								string[] resources = null;
-								resources = experimentService.GetResultList(jp.Ticket);
+								string[] resources = experimentService.GetResultList(jp.Ticket);
 								if(resources != null)
 								{
 									foreach(string resource in resources)

@@ -142,8 +142,7 @@ namespace DCL_VSI
             bool error = false;
             try
             {
-                RegistryKey regkey_object = Registry.CurrentUser;
-                regkey_object = regkey_object.OpenSubKey(regkey);
+                RegistryKey regkey_object = Registry.CurrentUser.OpenSubKey(regkey);
                 if (regkey_object == null)
                 {
                     error = true;
@@ -182,8 +181,7 @@ namespace DCL_VSI
             bool error = false;
             try
             {
-                RegistryKey regkey_object = Registry.CurrentUser;
-                regkey_object = regkey_object.OpenSubKey(regkey, true);
+                RegistryKey regkey_object = Registry.CurrentUser.OpenSubKey(regkey, true);
                 if (regkey_object == null)
                 {
                     error = true;
